@@ -41,7 +41,7 @@ static class Program
     }
 
     // 整屏 + 复制 + 保存，然后退出
-    static void RunFullOnce()
+    internal static void RunFullOnce()
     {
         AppConfig cfg = AppConfig.Load();
         Rectangle vs = SystemInformation.VirtualScreen;
@@ -86,6 +86,75 @@ static class Program
                 System.Text.Encoding.UTF8);
         }
         catch { }
+    }
+}
+
+// 设置：exe 旁的 ScreenSnap.ini，每行 Key=value；读不懂的行保持默认
+class AppConfig
+{
+    public bool CopyToClipboard = true;
+    public bool AutoSave = true;
+    public string SaveDir = "";
+
+    public static AppConfig Load()
+    {
+        var cfg = new AppConfig();
+        string ini = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ScreenSnap.ini");
+        if (!System.IO.File.Exists(ini)) return cfg;
+        foreach (string line in System.IO.File.ReadAllLines(ini))
+        {
+            int eq = line.IndexOf('=');
+            if (eq < 0) continue;
+            string key = line.Substring(0, eq).Trim(), value = line.Substring(eq + 1).Trim();
+            bool b;
+            if (key == "SaveDir") cfg.SaveDir = value;
+            else if (key == "CopyToClipboard" && bool.TryParse(value, out b)) cfg.CopyToClipboard = b;
+            else if (key == "AutoSave" && bool.TryParse(value, out b)) cfg.AutoSave = b;
+        }
+        return cfg;
+    }
+
+    public string EffectiveSaveDir()
+    {
+        if (SaveDir.Length > 0) return SaveDir;
+        return System.IO.Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "ScreenSnap");
+    }
+}
+
+// 托盘程序：窗口从不显示，只收热键消息；Close() 即退出
+class ScreenSnapApp : Form
+{
+    internal const int HotkeyId = 1;
+    readonly NotifyIcon tray = new NotifyIcon();
+
+    public ScreenSnapApp()
+    {
+        var menu = new ContextMenuStrip();
+        menu.Items.Add("截图", null, delegate { Program.RunFullOnce(); });
+        menu.Items.Add("退出", null, delegate { Close(); });
+        tray.Icon = SystemIcons.Application;
+        tray.Text = "ScreenSnap";
+        tray.ContextMenuStrip = menu;
+        tray.Visible = true;
+        // Ctrl+Alt+A；注册失败时托盘菜单仍可用
+        Native.RegisterHotKey(Handle, HotkeyId,
+            Native.MOD_CONTROL | Native.MOD_ALT | Native.MOD_NOREPEAT, (int)Keys.A);
+    }
+
+    protected override void SetVisibleCore(bool value) { base.SetVisibleCore(false); }
+
+    protected override void WndProc(ref Message m)
+    {
+        if (m.Msg == Native.WM_HOTKEY && (int)m.WParam == HotkeyId) Program.RunFullOnce();
+        base.WndProc(ref m);
+    }
+
+    protected override void OnFormClosed(FormClosedEventArgs e)
+    {
+        Native.UnregisterHotKey(Handle, HotkeyId);
+        tray.Dispose();
+        base.OnFormClosed(e);
     }
 }
 
